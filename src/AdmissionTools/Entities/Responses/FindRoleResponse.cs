@@ -1,0 +1,10 @@
+using GARDELIANeedStuff;
+
+namespace ValnoVo.AdmissionTools.Entities.Responses
+{
+    public class FindRoleResponse
+    {
+        public Role Role { get; set; }
+        public Alert Alert { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using GARDELIANeedStuff;
+
+
+namespace ValnoVo
+{
+        public class AlertUserServices
+        {
+            public Alert alert { get; set; }
+
+            /// <summary>
+            /// hasil query berupa service fitur berbayar
+            /// </summary>
+            public List<UserService> result { get; set; }
+        }
+}

@@ -1,0 +1,6 @@
+namespace ValnoVo.Application.Api
+{
+    public class BaseControllers
+    {
+    }
+}
