@@ -4,7 +4,7 @@ using GARDELIANeedStuff;
 
 namespace ValnoVo
 {
-        public class AlertUserServices
+        public class ResponseUserServices
         {
             public Alert alert { get; set; }
 

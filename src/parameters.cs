@@ -1,15 +1,31 @@
 using ValnoVo.Model;
-using UMKBNeedStuff;
-using UMKBNeedStuff.DataContainer.Billing;
+using GARDELIANeedStuff;
+using GARDELIANeedStuff.DataContainer.Billing;
 using System.Collections.Generic;
-using static UMKBNeedStuff.DataContainer.Billing.Bill;
 
 namespace ValnoVo
 {
     // Для регистрации аккаунта
-    public class RegistParameter : UMKBNeedStuff.Requests.Billing.Auth.RequestRegistrationSend 
+    public class RegistParameter : GARDELIANeedStuff.Requests.Billing.Auth.RequestRegistrationSend 
     {
         
+    }
+
+    // Для авторизации
+    public class AuthParameter
+    {
+        public string email { get; set; }
+        public string password { get; set; }
+        public string service { get; set; }
+    }
+
+    // Для подтверждения регистрации
+    public class ConfirmParameter
+    {
+        public string email { get; set; }
+        public string code { get; set; }
+        public string service { get; set; }
+        public string parent_id { get; set; }
     }
 
     public class AuthKey

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ApplicationsValues;
-using Configuration;
+using ValnoVo.AdmissionTools.ApplicationsValues;
+using static Configuration;
 using ValnoVo.Application.Api;
 using ValnoVo.Templates;
-using ValnoVo.UMKBServices;
-using UMKBNeedStuff;
+using ValnoVo.Core.UseCases.Auth;
+using ValnoVo.Infrastructure.Data;
+using ValnoVo.GARDELIAServices;
+using GARDELIANeedStuff;
 
 namespace ValnoVo.AdmissionTools
 {
@@ -17,7 +19,7 @@ namespace ValnoVo.AdmissionTools
         /// Если dir_parent_id == null, используется каталог службы по умолчанию. 
         /// При значении каталога "0" привязка к каталогу не создается.
         /// </summary>
-        public static void AddServiceToUser(UserCore userCore, UMKBServiceModel service, string dir_parent_id = null)
+        public static void AddServiceToUser(UserCore userCore, GARDELIAServiceModel service, string dir_parent_id = null)
         {
 
             ValuesLimits defaultValues = new ValuesLimits();
@@ -30,24 +32,25 @@ namespace ValnoVo.AdmissionTools
 
             string dirIdUserService = dir_parent_id == null ? service.UserDir.ToString() : dir_parent_id;
 
-            List<FieldsUMKB> field = new List<FieldsUMKB>() {
-                new FieldsUMKB { action="add",model="bel",lib=905,level="9115",csv_id="1",
+            List<FieldsGARDELIA> field = new List<FieldsGARDELIA>() {
+                new FieldsGARDELIA { action="add",model="bel",lib=905,level="9115",csv_id="1",
                     lib_a="902",id_a=Convert.ToString(userCore.userid.id),lib_b="99",
                     id_b=service.Id,value_a="1",value_b="1",user= 1000403 } };
 
             if (dirIdUserService != "0")
-                field.Add(new FieldsUMKB { action = "add", model = "bel", lib = 101, level = "1053", 
+                field.Add(new FieldsGARDELIA { action = "add", model = "bel", lib = 101, level = "1053", 
                     lib_a = "902", id_a = dirIdUserService, lib_b = userCore.userid.lib.ToString(), 
                     id_b = userCore.userid.id.ToString(), user = 1000403 });
 
             bool log = true;
-            int idUserService = Repair.ModelinglUMKB(field, log, 1000403).log[0].id;
+            int idUserService = Repair.ModelinglGARDELIA(field, log, 1000403).log[0].id;
             uint setAdd = Convert.ToUInt32(CachedBilling.Data.Access.UserService.Count);
 
             Padlock new_UserService = new Padlock
             {
                 id = idUserService,
                 application = service.Id,
+                userid = new LibId { lib = 902, id = userCore.userid.id },
                 status = 1,
                 rate_limit = defaultValues.rate_limit.GetValueOrDefault(),
                 minute_limit = defaultValues.minute_limit.GetValueOrDefault(),
@@ -62,7 +65,7 @@ namespace ValnoVo.AdmissionTools
         /// Безопасно добавляет service и связанные с ним службы в офис пользователя, если у пользователя такие службы отсутствуют.
         /// Выдает количество созданных служб.
         /// </summary>
-        public static int AddServiceWithConnectedServicesToUserSafe(UserCore userCore, UMKBServiceModel service, string dir_parent_id = null)
+        public static int AddServiceWithConnectedServicesToUserSafe(UserCore userCore, GARDELIAServiceModel service, string dir_parent_id = null)
         {
             int ret = 0;
 
@@ -72,13 +75,13 @@ namespace ValnoVo.AdmissionTools
                 AddServiceToUser(userCore, service, dir_parent_id);
             }
 
-            List<string> connectedServicesToAdd = ConnectedUMKBServices.GetConnectedServicesToAdd(service.Id);
+            List<string> connectedServicesToAdd = ConnectedGARDELIAServices.GetConnectedServicesToAdd(service.Id);
 
             if (connectedServicesToAdd != null && connectedServicesToAdd.Count > 0)
             {
                 foreach (string connectedService in connectedServicesToAdd)
                 {
-                    if (UMKBServiceMethods.TryGetService(connectedService, out UMKBServiceModel serviceModel))
+                    if (GARDELIAServiceMethods.TryGetService(connectedService, out GARDELIAServiceModel serviceModel))
                     {
                         if (!UserHasService(userCore, serviceModel))
                         {
@@ -122,7 +125,7 @@ namespace ValnoVo.AdmissionTools
         public static AuthKey DeviceCheck(UserCore userCore, Device device, bool newService = false)
         {
             bool isReal = true;
-            List<FieldsUMKB> field = new List<FieldsUMKB>();
+            List<FieldsGARDELIA> field = new List<FieldsGARDELIA>();
             DateTime dt = DateTime.Now;
 
             for (int e = 0; e < userCore.linksUserDevice.Count; e++)
@@ -146,9 +149,9 @@ namespace ValnoVo.AdmissionTools
                     authkeyDevice.authkey = newauthkey;
                     authkeyDevice.last_request = dt;
 
-                    field.Add(new FieldsUMKB { action = "updat", model = "bel", lib = 146, id = authkeyDevice.id, code = newauthkey });
-                    field.Add(new FieldsUMKB { action = "updat", model = "date", lib = 146, where = "`master_id` = " + authkeyDevice.id + " AND `field` = \"last_request\"", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
-                    Repair.ModelinglUMKB(field, isReal, 1000403);
+                    field.Add(new FieldsGARDELIA { action = "updat", model = "bel", lib = 146, id = authkeyDevice.id, code = newauthkey });
+                    field.Add(new FieldsGARDELIA { action = "updat", model = "date", lib = 146, where = "`master_id` = " + authkeyDevice.id + " AND `field` = \"last_request\"", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
+                    Repair.ModelinglGARDELIA(field, isReal, 1000403);
 
                     return CheckRegUser(newauthkey, userCore, idDevice, newService);
                 }
@@ -164,18 +167,18 @@ namespace ValnoVo.AdmissionTools
             uint user_id = userCore.userid.id;
             uint lib_a_is = 1;
 
-            field.Add(new FieldsUMKB { action = "add", model = "bel", lib = 146, level = "9114", csv_id = "1", code = authkey, lib_a = "902", id_a = Convert.ToString(user_id), lib_b = "145", id_b = Convert.ToString(lib_a_is) });
+            field.Add(new FieldsGARDELIA { action = "add", model = "bel", lib = 146, level = "9114", csv_id = "1", code = authkey, lib_a = "902", id_a = Convert.ToString(user_id), lib_b = "145", id_b = Convert.ToString(lib_a_is) });
             if (device.device_id != "")
-                field.Add(new FieldsUMKB { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "device_id", value = device.device_id });
+                field.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "device_id", value = device.device_id });
             if (device.device_model != "")
-                field.Add(new FieldsUMKB { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "device_model", value = device.device_model });
+                field.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "device_model", value = device.device_model });
             if (device.browser != "")
-                field.Add(new FieldsUMKB { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "browser", value = device.browser });
+                field.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "browser", value = device.browser });
             if (device.ip_address != "")
-                field.Add(new FieldsUMKB { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "ip_address", value = device.ip_address });
-            field.Add(new FieldsUMKB { action = "add", model = "date", lib = 146, csv_master_id = "1", field = "last_request", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
+                field.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "ip_address", value = device.ip_address });
+            field.Add(new FieldsGARDELIA { action = "add", model = "date", lib = 146, csv_master_id = "1", field = "last_request", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
 
-            int idNewDevice = Repair.ModelinglUMKB(field, isReal, 1000403).log[0].id;
+            int idNewDevice = Repair.ModelinglGARDELIA(field, isReal, 1000403).log[0].id;
             uint setAdd = Convert.ToUInt32(CachedBilling.Data.Access.UserDevice.Count);
 
             AuthkeyDevice new_UserDevice = new AuthkeyDevice
@@ -198,9 +201,9 @@ namespace ValnoVo.AdmissionTools
 
         public static void RemoveServicesFromUser(UserCore userCore)
         {
-            List<FieldsUMKB> field = new List<FieldsUMKB>();
+            List<FieldsGARDELIA> field = new List<FieldsGARDELIA>();
             bool log = true;
-            field.Add(new FieldsUMKB
+            field.Add(new FieldsGARDELIA
             {
                 action = "delet",
                 model = "bel",
@@ -209,7 +212,7 @@ namespace ValnoVo.AdmissionTools
                 user = 1000403
             });
 
-            ResponseModeling responseModeling = Repair.ModelinglUMKB(field, log, 1000403);
+            ResponseModeling responseModeling = Repair.ModelinglGARDELIA(field, log, 1000403);
 
             if (responseModeling.totalerror != 0)
                 throw new Exception("Ошибка в моделировании знаний: " + responseModeling.coment);
@@ -223,14 +226,14 @@ namespace ValnoVo.AdmissionTools
             userCore.linksUserService.Clear();
         }
 
-        public static FieldsUMKB UpdateUserPasswordPrepareFields(uint user_id, string newPassword)
+        public static FieldsGARDELIA UpdateUserPasswordPrepareFields(uint user_id, string newPassword)
         {
-            string newHashPassword = Admission.GetMD5(newPassword);
+            string newHashPassword = UtilsControllers.GetMD5(newPassword);
 
             if (CachedBilling.Data.Access.IdUser.TryGetValue(user_id, out UserCore userCore))
                 userCore.pass = newHashPassword;
 
-            return new FieldsUMKB
+            return new FieldsGARDELIA
             {
                 action = "add",
                 model = "varchar",
@@ -242,7 +245,16 @@ namespace ValnoVo.AdmissionTools
             };
         }
 
-        public static bool UserHasService(UserCore userCore, UMKBServiceModel service)
+        /// <summary>
+        /// Готовит пользователя к подключению нового сервиса: новый код подтверждения и письмо
+        /// </summary>
+        public static Alert PrepareUserForNewService(UserCore userCore, string email, GARDELIAServiceModel service, bool notifyPasswordDidntChange)
+        {
+            return new AuthorizationUseCase(new UserReadMySqlRepository(new UserReadCacheRepository()))
+                .PrepareUserForNewService(userCore, email, service, notifyPasswordDidntChange);
+        }
+
+        public static bool UserHasService(UserCore userCore, GARDELIAServiceModel service)
         {
             if(service.ByPassUserCheck)
                 return true;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using ValnoVo.Templates;
-using ValnoVo.UMKBServices;
-using UMKBNeedStuff;
-using UMKBNeedStuff.DataContainer.Billing;
+using ValnoVo.GARDELIAServices;
+using GARDELIANeedStuff;
+using GARDELIANeedStuff.DataContainer.Billing;
 
 namespace ValnoVo.AdmissionTools
 {
@@ -73,7 +73,7 @@ namespace ValnoVo.AdmissionTools
                     Applications.Add(lck.application);
                 }
 
-                if (UMKBServiceMethods.GetServiceByIdOrDefault(permit.application).ByPassUserCheck)
+                if (GARDELIAServiceMethods.GetServiceByIdOrDefault(permit.application).ByPassUserCheck)
                     alert = AlertTemplates.AccessAllowed;
                 else
                     alert = AlertTemplates.ServiceBlockedOrNotSupported;
@@ -100,7 +100,7 @@ namespace ValnoVo.AdmissionTools
         private static AlertUserID Rights(Padlock lck, Permit permit, uint user_id, bool checkConnectedServices)
         {
             uint requestCount = (permit.RequestCount ?? 1) > 1 ? (permit.RequestCount ?? 1) : 1;
-            if (lck.application == permit.application || checkConnectedServices && ConnectedUMKBServices.CanServiceSkipCheckForRequestedService(lck.application, permit.application))
+            if (lck.application == permit.application || checkConnectedServices && ConnectedGARDELIAServices.CanServiceSkipCheckForRequestedService(lck.application, permit.application))
             {
                 DateTime dt = DateTime.Now;
 
@@ -271,7 +271,7 @@ namespace ValnoVo.AdmissionTools
                         {
                             List<Gateway> fillGateway = new List<Gateway>();
                             HashSet<ushort> cache = new HashSet<ushort>();
-                            foreach (UMKBNeedStuff.Pair pair in permit.libids)
+                            foreach (GARDELIANeedStuff.Pair pair in permit.libids)
                             {
                                 if (!cache.Contains(pair.lib))
                                 {

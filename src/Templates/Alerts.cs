@@ -1,10 +1,9 @@
 using System;
 using GARDELIANeedStuff;
-using GARDELIAInterfaces;
 
 namespace ValnoVo.Templates
 {
-   public class Alerts
+   public class AlertTemplates
    {
       public static readonly Alert AccessAllowed = new Alert { code = "200", title = "OK", message = "Доступ разрешен", level = "success",sticky=false };
       public static readonly Alert BadLoginOrPassword = new Alert { code = "403", title = "Запрещено", message = "Неверно указаны параметры авторизации. Проверьте email или пароль", level = "error" , sticky=false };
@@ -21,6 +20,48 @@ namespace ValnoVo.Templates
       public static Alert ServiceAlreadyConnected = new Alert { code = "200", title = "ОК", message = "Данный сервис уже подключен. Вы можете авторизироваться", level = "info" , sticky = true };
 
       public static readonly Alert BadAuthKey = new Alert { code = "403", title = "Запрещено", message = "Неверный authkey. Проверьте authkey", level = "error", sticky = false };
+
+      public static readonly Alert AuthKeyDeleted = new Alert { code = "200", title = "OK", message = "Авторизация удалена", level = "success", sticky = false };
+
+      public static Alert CustomOK(string message, bool sticky = false)
+      {
+         return new Alert { code = "200", title = "OK", message = message, level = "success", sticky = sticky };
+      }
+
+      public static Alert CustomOKInfo(string message, bool sticky)
+      {
+         return new Alert { code = "200", title = "OK", message = message, level = "info", sticky = sticky };
+      }
+
+      public static Alert CustomAllowed(string message)
+      {
+         return new Alert { code = "200", title = "OK", message = message, level = "success", sticky = false };
+      }
+
+      public static Alert CustomBadRequest(string message)
+      {
+         return new Alert { code = "400", title = "Неверный запрос", message = message, level = "error", sticky = false };
+      }
+
+      public static Alert CustomForbidden(string message)
+      {
+         return new Alert { code = "403", title = "Запрещено", message = message, level = "error", sticky = false };
+      }
+
+      public static Alert CustomNoContent(string message)
+      {
+         return new Alert { code = "204", title = "Нет содержимого", message = message, level = "error", sticky = false };
+      }
+
+      public static Alert CustomLengthRequired(string message)
+      {
+         return new Alert { code = "411", title = "Требуется длина", message = message, level = "error", sticky = false };
+      }
+
+      public static Alert CustomServerFailure(string message)
+      {
+         return new Alert { code = "500", title = "Внутренняя ошибка сервера", message = message, level = "error", sticky = true };
+      }
 
       public static Alert BadGateway(string message)
       {

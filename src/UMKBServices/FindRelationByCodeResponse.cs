@@ -4,6 +4,6 @@ namespace ValnoVo.UMKBServices
     {
         public int Lib { get; set; }
         public int Id { get; set; }
-        public UMKBNeedStuff.Alert Alert { get; set; }
+        public GARDELIANeedStuff.Alert Alert { get; set; }
     }
 }

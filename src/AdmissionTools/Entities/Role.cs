@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using GARDELIANeedStuff;
+using GARDELIANeedStuff.Models;
 using ValnoVo.AdmissionTools.Entities.Responses;
 using ValnoVo.GARDELIAServices;
 
@@ -38,13 +39,13 @@ namespace ValnoVo.AdmissionTools.Entities
                     }
                 };
 
-            List<fieldsBel> bels = Requ.BelWhere((ushort)service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
+            List<FieldsBel> bels = Requ.BelWhere((ushort)service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
                 {
                     new FiltrGardeliaRead()
                     {
-                        field = "code",
-                        condition = FiltrCondition.EQUALS,
-                        vals = new List<string>() { roleCode }
+                        Field = FiltrFields.Code,
+                        Condition = FiltrCondition.EQUALS,
+                        Vals = new List<string>() { roleCode }
                     }
                 });
 
@@ -107,13 +108,13 @@ namespace ValnoVo.AdmissionTools.Entities
                     };
             }
 
-            List<fieldsBel> bels = Requ.BelWhere((ushort)service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
+            List<FieldsBel> bels = Requ.BelWhere((ushort)service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
                 {
                     new FiltrGardeliaRead()
                     {
-                        field = "code",
-                        condition = FiltrCondition.IN,
-                        vals = roleCodes
+                        Field = FiltrFields.Code,
+                        Condition = FiltrCondition.IN,
+                        Vals = roleCodes
                     }
                 });
 
@@ -131,7 +132,7 @@ namespace ValnoVo.AdmissionTools.Entities
 
             List<Role> roles = new List<Role>();
             List<string> remainCodes = new List<string>(roleCodes);
-            foreach (fieldsBel bel in bels)
+            foreach (FieldsBel bel in bels)
             {
                 remainCodes.Remove(bel.code);
                 roles.Add(new Role()

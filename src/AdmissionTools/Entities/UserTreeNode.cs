@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GARDELIANeedStuff;
+using GARDELIANeedStuff.Models;
 
 namespace ValnoVo.AdmissionTools.Entities
 {
@@ -25,9 +26,9 @@ namespace ValnoVo.AdmissionTools.Entities
             this.parentId = parentId;
         }
 
-        public void AddChildren(List<fieldsBel> bels)
+        public void AddChildren(List<FieldsBel> bels)
         {
-            foreach (fieldsBel bel in bels)
+            foreach (FieldsBel bel in bels)
             {
                 int.TryParse(bel.parent_id, out int parentId);
                 UserTreeNode child = new UserTreeNode(bel.id, parentId);

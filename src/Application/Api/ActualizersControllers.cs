@@ -1,4 +1,4 @@
-using CachedBilling;
+using Data = CachedBilling.Data;
 using MySqlConnector;
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,6 @@ using GARDELIANeedStuff;
 using GARDELIANeedStuff.DataContainer.Billing;
 using GARDELIANeedStuff.Models;
 using GARDELIANeedStuff.Requests.Billing.AuthChecks;
-using GARDELIANeedStuff.Requests.User;
 
 namespace ValnoVo.Application.Api
 {

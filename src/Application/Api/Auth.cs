@@ -1,4 +1,4 @@
-using Mail.Templates;
+using ValnoVo.Mail.Templates;
 using System;
 using System.Collections.Generic;
 using GARDELIANeedStuff;
@@ -26,6 +26,7 @@ namespace ValnoVo.Application.Api
                     {
                         item.code = "";
                         item.status = 0;
+                        item.IsEmailConfirmed = true; item.IsServicePending = false;
                         var l = new List<FieldsGARDELIA>();
                         string where = "`master_id` = " + item.userid.id + " AND `field` = 'verificationKey'";
                         l.Add(new FieldsGARDELIA { action = "delet", model = "varchar", lib = 902, where = where });
@@ -78,7 +79,7 @@ namespace ValnoVo.Application.Api
                     var l = new List<FieldsGARDELIA>();
 
                     uint id = item.userid.id;
-                    string code = Utils.CreatePASS(6);
+                    string code = UtilsControllers.CreatePASS(6);
                     l.Add(new FieldsGARDELIA { action = "add", model = "varchar", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "verificationKey", value = code });
 
                     DateTime date = DateTime.Now;
@@ -165,7 +166,7 @@ namespace ValnoVo.Application.Api
                     var l = new List<FieldsGARDELIA>();
 
                     uint id = item.userid.id;
-                    string code = Utils.CreatePASS(16);
+                    string code = UtilsControllers.CreatePASS(16);
                     l.Add(new FieldsGARDELIA { action = "add", model = "varchar", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "recoveryCode", value = code });
 
                     DateTime date = DateTime.Now;
@@ -298,12 +299,12 @@ namespace ValnoVo.Application.Api
 
             if (CachedBilling.Data.Access.LogUser.TryGetValue(authpar.email, out var user))
             {
-                if (user.pass == Utils.GetMD5(authpar.password))
+                if (user.pass == UtilsControllers.GetMD5(authpar.password))
                 {
                     if (ValnoVo.AdmissionTools.Authorization.UserHasService(user, service))
                     {
                         var pars = ValnoVo.AdmissionTools.Authorization.DeviceCheck(user, device, false);
-                        ValnoVo.AdmissionTools.Legacy.UpdateAuthKey(authpar, user, pars.authkey);
+                        ValnoVo.AdmissionTools.Legacy.UpdateAuthKey(authpar.service, user, pars.authkey);
                         return pars;
                     }
                     else
@@ -368,12 +369,12 @@ namespace ValnoVo.Application.Api
             l.Clear();
             l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, master_id = id, field = "email", value = email1 });//Добавление почты
 
-            string password = Utils.CreatePassword(6);//Новый пароль
-            string passwordHash = Utils.GetMD5(password);
+            string password = UtilsControllers.CreatePassword(6);//Новый пароль
+            string passwordHash = UtilsControllers.GetMD5(password);
 
             l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, master_id = id, field = "pass", value = passwordHash });//Добавление пароля
 
-            string code = Utils.CreatePASS(6);//Генерируем ключ
+            string code = UtilsControllers.CreatePASS(6);//Генерируем ключ
             l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, master_id = id, field = "verificationKey", value = code });//Добавление кода подтверждения
 
             DateTime dateTime = DateTime.Now;
@@ -505,10 +506,10 @@ namespace ValnoVo.Application.Api
 
                 l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, csv_master_id = "1", field = "email", value = regpar.email });//Добавление почты
 
-                string passwordHash = Utils.GetMD5(password);
+                string passwordHash = UtilsControllers.GetMD5(password);
                 l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, csv_master_id = "1", field = "pass", value = passwordHash });//Добавление пароля
 
-                string code = Utils.CreatePASS(6);//Генерируем ключ
+                string code = UtilsControllers.CreatePASS(6);//Генерируем ключ
                 l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, csv_master_id = "1", field = "verificationKey", value = code });//Добавление кода подтверждения
 
                 DateTime dateTime = DateTime.Now;

@@ -1,4 +1,4 @@
-using CachedBilling;
+using Data = CachedBilling.Data;
 using System;
 using System.Collections.Generic;
 using ValnoVo.Core.UseCases.AuthChecks;

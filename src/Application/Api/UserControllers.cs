@@ -1,11 +1,10 @@
-using UMKBNeedStuff.Responses.Billing;
-using UMKBNeedStuff.Requests.Billing;
+using GARDELIANeedStuff.Responses.Billing;
+using GARDELIANeedStuff.Requests.Billing;
 using ValnoVo.Core.Interfaces.Data;
-using UMKBNeedStuff.Responses.Billing.User;
-using UMKBNeedStuff.Requests.Billing.User;
-using UMKBNeedStuff.Responses.Billing.Auth;
-using UMKBNeedStuff.Responses.Alert;
-using UMKBNeedStuff.Requests.Billing.Auth;
+using GARDELIANeedStuff.Responses.Billing.User;
+using GARDELIANeedStuff.Requests.Billing.User;
+using GARDELIANeedStuff.Responses.Billing.Auth;
+using GARDELIANeedStuff.Requests.Billing.Auth;
 
 namespace ValnoVo.Application.Api
 {

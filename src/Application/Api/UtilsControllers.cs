@@ -1,14 +1,8 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
-using UMKBNeedStuff.Responses.Alert;
-using UMKBNeedStuff.Requests.Alert;
-using UMKBNeedStuff.Responses.Query;
-using UMKBNeedStuff.Requests.Query;
-using UMKBNeedStuff.Responses.Billing.Auth;
-using UMKBNeedStuff.Requests.Billing.Auth;
-using UMKBNeedStuff.Requests.Encyclopedia;
-using UMKBNeedStuff.Responses.Encyclopedia;
+using GARDELIANeedStuff.Responses.Billing.Auth;
+using GARDELIANeedStuff.Requests.Billing.Auth;
 
 namespace ValnoVo.Application.Api
 {

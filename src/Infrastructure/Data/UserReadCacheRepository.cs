@@ -1,8 +1,7 @@
 using System;
 using CachedBilling.Data;
 using ValnoVo.Core.Interfaces.Data;
-using ValnoVo.Core.Exceptions;
-using UMKBNeedStuff;
+using GARDELIANeedStuff;
 
 namespace ValnoVo.Infrastructure.Data
 {

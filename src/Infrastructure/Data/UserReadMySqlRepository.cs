@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ValnoVo.Core.Interfaces.Data;
-using ValnoVo.Core.Exceptions;
-using UMKBNeedStuff;
-using UMKBNeedStuff.Models;
+using GARDELIANeedStuff;
+using GARDELIANeedStuff.Models;
 
 namespace ValnoVo.Infrastructure.Data
 {
@@ -44,10 +43,10 @@ namespace ValnoVo.Infrastructure.Data
 
             //  Получаем связи пользователя с ролями
             var links = Requ.BelWhere(920,
-                Configuration.UMKB_MYSQL_CONNECTION_STRING,
-                new List<FiltrUmkbRead>()
+                Configuration.GARDELIA_MYSQL_CONNECTION_STRING,
+                new List<FiltrGardeliaRead>()
                 {
-                    new FiltrUmkbRead()
+                    new FiltrGardeliaRead()
                     {
                         Field = FiltrFields.LibA,
                         Condition = FiltrCondition.EQUALS,
@@ -56,7 +55,7 @@ namespace ValnoVo.Infrastructure.Data
                             "902",
                         },
                     },
-                    new FiltrUmkbRead()
+                    new FiltrGardeliaRead()
                     {
                         Field = FiltrFields.IdA,
                         Condition = FiltrCondition.EQUALS,
@@ -65,7 +64,7 @@ namespace ValnoVo.Infrastructure.Data
                             userId.ToString(),
                         },
                     },
-                    new FiltrUmkbRead()
+                    new FiltrGardeliaRead()
                     {
                         Field = FiltrFields.LibB,
                         Condition = FiltrCondition.EQUALS,
@@ -88,16 +87,16 @@ namespace ValnoVo.Infrastructure.Data
                 roleIds.Add(link.id_b.ToString());
             }
 
-            return Requ.BelWhere((ushort)roleLib, Configuration.UMKB_MYSQL_CONNECTION_STRING,
-                new List<FiltrUmkbRead>()
+            return Requ.BelWhere((ushort)roleLib, Configuration.GARDELIA_MYSQL_CONNECTION_STRING,
+                new List<FiltrGardeliaRead>()
                 {
-                    new FiltrUmkbRead()
+                    new FiltrGardeliaRead()
                     {
                         Field = FiltrFields.Id,
                         Condition = FiltrCondition.IN,
                         Vals = roleIds,
                     },
-                    new FiltrUmkbRead()
+                    new FiltrGardeliaRead()
                     {
                         Field = FiltrFields.Level,
                         Condition = FiltrCondition.EQUALS,

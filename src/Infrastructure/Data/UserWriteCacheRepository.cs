@@ -5,8 +5,8 @@ using ValnoVo.AdmissionTools.ApplicationsValues;
 using ValnoVo.Application.Api;
 using ValnoVo.Core.Entities;
 using ValnoVo.Core.Interfaces.Data;
-using ValnoVo.UMKBServices;
-using UMKBNeedStuff;
+using ValnoVo.GARDELIAServices;
+using GARDELIANeedStuff;
 
 namespace ValnoVo.Infrastructure.Data
 {
@@ -16,7 +16,7 @@ namespace ValnoVo.Infrastructure.Data
         /// Метод создания экземпляра модели учетной записи
         /// </summary>
         /// <param name="user">Модель учетной записи</param>
-        public UserCore Create(UserItem user, UMKBServiceModel umkbService, Role role = null)
+        public UserCore Create(UserItem user, GARDELIAServiceModel umkbService, Role role = null)
         {
             if (user.Id < 1)
             {
@@ -116,7 +116,7 @@ namespace ValnoVo.Infrastructure.Data
         /// <param name="dir_parent_id">Id папки-родителя</param>
         public void AddService(
             UserCore userCore,
-            UMKBServiceModel service,
+            GARDELIAServiceModel service,
             Padlock padlock = null,
             string dir_parent_id = null)
         {
@@ -143,7 +143,7 @@ namespace ValnoVo.Infrastructure.Data
             userCore.linksUserService.Add(userServiceId);
         }
 
-        public void AddServiceWithConnectedServices(UserCore userCore, UMKBServiceModel service, string dir_parent_id = null)
+        public void AddServiceWithConnectedServices(UserCore userCore, GARDELIAServiceModel service, string dir_parent_id = null)
         {
             AddService(userCore, service, new Padlock(), dir_parent_id);
         }

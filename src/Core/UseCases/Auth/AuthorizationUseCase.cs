@@ -92,7 +92,7 @@ namespace ValnoVo.Core.UseCases.Auth
 
         }
 
-        private Alert PrepareUserForNewService(UserCore userCore, string email,
+        public Alert PrepareUserForNewService(UserCore userCore, string email,
             GARDELIAServiceModel service, bool notifyPasswordDidntChange)
         {
             var commands_gardelia_billing = new List<FieldsGARDELIA>();

@@ -29,7 +29,7 @@ public class GetUserInfoByEmailUseCase
 
                 foreach (uint serviceId in user.linksUserService)
                 {
-                    if (int.TryParse(UserService[(int)serviceId].application, out var serviceIdToAdd))
+                    if (int.TryParse(CachedBilling.Data.Access.UserService[(int)serviceId].application, out var serviceIdToAdd))
                         response.Services.Add(serviceIdToAdd);
                 }
 
