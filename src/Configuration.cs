@@ -25,6 +25,7 @@ public static partial class Configuration
     public static readonly JsonSerializerOptions Json = new JsonSerializerOptions
     {
         PropertyNameCaseInsensitive = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(System.Text.Unicode.UnicodeRanges.All),
         IncludeFields = true,
         Converters = { new JsonStringEnumConverter() }
     };

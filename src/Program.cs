@@ -25,13 +25,20 @@ namespace ValnoVo
             {
                 // Кэш не потокобезопасен: запросы обрабатываются по одному
                 HttpListenerContext context = listener.GetContext();
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                (int status, string json) = Dispatch(context.Request.HttpMethod, context.Request.Url.AbsolutePath, body);
-                byte[] bytes = Encoding.UTF8.GetBytes(json);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.OutputStream.Write(bytes);
-                context.Response.Close();
+                try
+                {
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    (int status, string json) = Dispatch(context.Request.HttpMethod, context.Request.Url.AbsolutePath, body);
+                    byte[] bytes = Encoding.UTF8.GetBytes(json);
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = "application/json; charset=utf-8";
+                    context.Response.OutputStream.Write(bytes);
+                    context.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // HttpListener уже ответил сам (например, 411 на POST без тела)
+                }
             }
         }
 
