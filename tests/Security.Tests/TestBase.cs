@@ -16,12 +16,14 @@ namespace Security.Tests;
 public abstract class TestBase
 {
     protected static readonly SimpleSmtpServer Smtp;
+    private static readonly List<SmtpMessage> Mails = new List<SmtpMessage>(); // в порядке получения
 
     static TestBase()
     {
         Configuration.Load(Path.Combine(AppContext.BaseDirectory, "appsettings.test.json"));
         Smtp = SimpleSmtpServer.Start();
         Configuration.SmtpPort = Smtp.Configuration.Port;
+        Smtp.MessageReceived += (_, e) => { lock (Mails) Mails.Add(e.Message); };
         new DefaultInfrastructureModule().BuildContainer();
     }
 
@@ -34,6 +36,7 @@ public abstract class TestBase
         Sql(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql")));
         LoadControllers.Load();
         Smtp.ClearReceivedEmail();
+        lock (Mails) Mails.Clear();
     }
 
     private static MySqlCommand Command(string sql)
@@ -54,7 +57,7 @@ public abstract class TestBase
     /// <summary>Текст последнего письма на адрес</summary>
     protected static string LastMail(string email)
     {
-        return Smtp.ReceivedEmail.Last(m => m.ToAddresses[0].Address == email).MessageParts[0].BodyData;
+        lock (Mails) return Mails.Last(m => m.ToAddresses[0].Address == email).MessageParts[0].BodyData;
     }
 
     /// <summary>Код из ссылки последнего письма на адрес</summary>
