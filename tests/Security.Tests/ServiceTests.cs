@@ -166,7 +166,11 @@ public class ServiceTests : TestBase
         Sql($"INSERT INTO lib_905_date (master_id, field, value) VALUES ({past}, 'date_stop', '2020-03-04 10:00:00'), " +
             $"({future}, 'date_stop', '2099-05-06 10:00:00'), ({open}, 'last_request', '2020-03-04 10:00:00')");
 
+        string Connections() { MySqlConnector.MySqlConnection.ClearAllPools(); return Sql("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE DB = DATABASE()"); }
+        string before = Connections();
         ActualizersControllers.UpgradeDateKey();
+        ActualizersControllers.UpgradeDateKey();
+        Assert.Equal(before, Connections());
 
         string State(int id) => Sql($"SELECT CONCAT(value_a, ' ', IFNULL(date_deactivation, '-')) FROM lib_905 WHERE id = {id}");
         Assert.Equal("-1 2020-03-04", State(past));
@@ -180,7 +184,9 @@ public class ServiceTests : TestBase
         int user = Insert("INSERT INTO lib_902 (level, flag) VALUES (951, 0)");
         int used = Insert($"INSERT INTO lib_905 (level, code, lib_a, id_a, lib_b, id_b, value_a) VALUES (9115, 'KEY-USED', 902, {user}, 99, 1, 1)");
         int expired = Insert($"INSERT INTO lib_905 (level, code, lib_a, id_a, lib_b, id_b, value_a) VALUES (9115, 'KEY-OLD', 902, {user}, 99, 2, 1)");
+        int idle = Insert($"INSERT INTO lib_905 (level, code, lib_a, id_a, lib_b, id_b, value_a) VALUES (9115, 'KEY-IDLE', 902, {user}, 99, 3, 1)");
         LoadControllers.Load();
+        Access.UserService[(int)Access.Key["KEY-IDLE"]].date_stop = DateTime.Now.AddMinutes(-1); // истёк без запросов
         Assert.Equal("200", AuthChecksControllers.CheckRights(new Permit { key = "KEY-OLD", application = "2" }).code);
         Access.UserService[(int)Access.Key["KEY-OLD"]].date_stop = DateTime.Now.AddMinutes(-1); // срок истёк после запроса
         Assert.Equal("200", AuthChecksControllers.CheckRights(new Permit { key = "KEY-USED", application = "1" }).code);
@@ -196,6 +202,7 @@ public class ServiceTests : TestBase
             Sql($"SELECT DATE_FORMAT(value, '%Y-%m-%d %H:%i:%s') FROM lib_905_date WHERE master_id = {used} AND field = 'last_request'"));
         Assert.Equal(0u, usedLock.actual_request);
         Assert.Equal("0", Sql($"SELECT value_a FROM lib_905 WHERE id = {expired}"));
+        Assert.Equal("0", Sql($"SELECT value_a FROM lib_905 WHERE id = {idle}"));
         Assert.Equal(0, Access.UserService[(int)Access.Key["KEY-OLD"]].status);
     }
 

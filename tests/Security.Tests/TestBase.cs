@@ -30,7 +30,7 @@ public abstract class TestBase
     protected TestBase()
     {
         var tables = new List<string>();
-        using (var reader = Command("SHOW TABLES").ExecuteReader())
+        using (var reader = Command("SHOW TABLES").ExecuteReader(System.Data.CommandBehavior.CloseConnection))
             while (reader.Read()) tables.Add(reader.GetString(0));
         foreach (string table in tables) Sql("DROP TABLE `" + table + "`");
         Sql(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql")));

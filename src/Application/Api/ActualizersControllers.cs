@@ -39,9 +39,10 @@ namespace ValnoVo.Application.Api
             Console.WriteLine(sqls);
             if (sqls != "")
             {
-                MySqlConnection mySqlConnection = new MySqlConnection(Configuration.GARDELIA_MYSQL_CONNECTION_STRING);
+                using MySqlConnection mySqlConnection = new MySqlConnection(Configuration.GARDELIA_MYSQL_CONNECTION_STRING);
                 mySqlConnection.Open();
-                Convert.ToInt32(new MySqlCommand(sqls, mySqlConnection).ExecuteScalar());
+                using MySqlCommand mySqlCommand = new MySqlCommand(sqls, mySqlConnection);
+                Convert.ToInt32(mySqlCommand.ExecuteScalar());
             }
             Console.WriteLine("Кол-во обновленных записей = " + count);
         }
@@ -99,8 +100,8 @@ namespace ValnoVo.Application.Api
                             value = padlock.last_request.ToString("yyyy-MM-dd HH:mm:ss"),
                         });
                         padlock.actual_request = 0;
-                        total.AddRange(pack);
                     }
+                    total.AddRange(pack);
                 }
                 catch (Exception e)
                 {
