@@ -35,9 +35,9 @@ namespace ValnoVo
                     context.Response.OutputStream.Write(bytes);
                     context.Response.Close();
                 }
-                catch (ObjectDisposedException)
+                catch (Exception e) when (e is ObjectDisposedException || e is HttpListenerException || e is IOException)
                 {
-                    // HttpListener уже ответил сам (например, 411 на POST без тела)
+                    // HttpListener уже ответил сам (например, 411 на POST без тела) или клиент отключился
                 }
             }
         }

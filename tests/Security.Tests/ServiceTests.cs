@@ -245,4 +245,31 @@ public class ServiceTests : TestBase
         Assert.Equal(404, Program.Dispatch("POST", "/Auth/NoSuchMethod", body).status);
         Assert.Equal(404, Program.Dispatch("GET", "/Auth/RegistrationSend", body).status);
     }
+
+    [Fact]
+    public void Main_ClientGoneBeforeTheAnswer_ServerGoesOn()
+    {
+        new Thread(() => Program.Main([Path.Combine(AppContext.BaseDirectory, "appsettings.test.json")])) { IsBackground = true }.Start();
+        var prefix = new Uri(Configuration.Prefix);
+        using var http = new HttpClient { BaseAddress = prefix };
+        string About()
+        {
+            for (int i = 0; ; i++)
+                try { return http.PostAsync("InfoControllers/About", new StringContent("{}")).Result.Content.ReadAsStringAsync().Result; }
+                catch when (i < 50) { Thread.Sleep(200); }
+        }
+        Assert.Contains(Consts.Version, About());
+        Configuration.SmtpPort = Smtp.Configuration.Port; // Main прочёл настройки заново
+
+        using (var client = new System.Net.Sockets.TcpClient(prefix.Host, prefix.Port))
+        {
+            string body = "{\"length\": 500000}";
+            client.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(
+                $"POST /UtilsControllers/CreatePassword HTTP/1.1\r\nHost: {prefix.Authority}\r\nContent-Length: {body.Length}\r\n\r\n{body}"));
+            Thread.Sleep(100);
+            client.LingerState = new System.Net.Sockets.LingerOption(true, 0); // сброс соединения, пока ответ готовится
+        }
+
+        Assert.Contains(Consts.Version, About());
+    }
 }
