@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using ValnoVo.GARDELIAServices;
 
@@ -9,7 +10,7 @@ namespace ValnoVo.Mail.Templates
         {
             Subject = "Подтверждение регистрации";
             Body = $"Вы зарегистрированы в сервисе {service.Name}.\nЛогин: {email}\nПароль: {password}\n"
-                + $"Для подтверждения регистрации перейдите по ссылке: {service.LinkBase}/confirm?email={email}&code={code}&service={service.Id}";
+                + $"Для подтверждения регистрации перейдите по ссылке: {service.LinkBase}/confirm?email={Uri.EscapeDataString(email)}&code={code}&service={service.Id}";
         }
     }
 
@@ -18,7 +19,7 @@ namespace ValnoVo.Mail.Templates
         public RegistrationService(GARDELIAServiceModel service, string code, string email)
         {
             Subject = "Подтверждение e-mail";
-            Body = $"Для подтверждения адреса и подключения сервиса {service.Name} перейдите по ссылке: {service.LinkBase}/confirm?email={email}&code={code}&service={service.Id}";
+            Body = $"Для подтверждения адреса и подключения сервиса {service.Name} перейдите по ссылке: {service.LinkBase}/confirm?email={Uri.EscapeDataString(email)}&code={code}&service={service.Id}";
         }
     }
 
@@ -27,7 +28,7 @@ namespace ValnoVo.Mail.Templates
         public RegistrationServiceNotifyPasswordDidntChange(GARDELIAServiceModel service, string code, string email)
         {
             Subject = "Подключение сервиса";
-            Body = $"Для подключения сервиса {service.Name} перейдите по ссылке: {service.LinkBase}/confirm?email={email}&code={code}&service={service.Id}\n"
+            Body = $"Для подключения сервиса {service.Name} перейдите по ссылке: {service.LinkBase}/confirm?email={Uri.EscapeDataString(email)}&code={code}&service={service.Id}\n"
                 + "Ваш пароль не изменился: используйте прежний пароль.";
         }
     }
@@ -46,7 +47,7 @@ namespace ValnoVo.Mail.Templates
         public Recovery(GARDELIAServiceModel service, string code, string email)
         {
             Subject = "Восстановление пароля";
-            Body = $"Для восстановления пароля перейдите по ссылке: {service.LinkBase}/recovery?email={email}&code={code}&service={service.Id}";
+            Body = $"Для восстановления пароля перейдите по ссылке: {service.LinkBase}/recovery?email={Uri.EscapeDataString(email)}&code={code}&service={service.Id}";
         }
     }
 

@@ -216,12 +216,19 @@ public class AuthFlowTests : TestBase
     [Fact]
     public void RecoveryThenResetPassword_ChangesPassword()
     {
+        const string plus = "anna+work@example.com";
+        Assert.Equal("200", Register(plus).code);
+        var confirm = MailedLink(plus);
+        Assert.Equal("200", Auth.ConfirmEmail(new ConfirmParameter { email = confirm["email"], code = confirm["code"], service = confirm["service"] }).code);
+        Assert.Equal("200", Auth.Recovery(plus, "1").code);
+        var recovery = MailedLink(plus);
+        Assert.Equal("200", Auth.ResetPassword(recovery["email"], recovery["service"], recovery["code"], "newpass7").code);
         RegisterConfirmed(Email);
 
         Assert.Equal("200", Auth.Recovery(Email, "1").code);
         string code = MailedCode(Email);
         Assert.Contains("http://localhost:8081/recovery?", LastMail(Email));
-        Assert.Equal(code, Sql("SELECT value FROM lib_902_varchar WHERE field = 'recoveryCode'"));
+        Assert.Equal(code, Sql($"SELECT value FROM lib_902_varchar WHERE field = 'recoveryCode' AND master_id = {Access.LogUser[Email].userid.id}"));
 
         Assert.Equal("200", Auth.ResetPassword(Email, "1", code, "newpass7").code);
         Assert.Contains("Новый пароль: newpass7", LastMail(Email));

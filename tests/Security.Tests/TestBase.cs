@@ -66,6 +66,12 @@ public abstract class TestBase
         return Regex.Match(LastMail(email), "code=([A-Za-z0-9]+)").Groups[1].Value;
     }
 
+    /// <summary>Параметры ссылки последнего письма на адрес, как их прочтёт страница</summary>
+    protected static System.Collections.Specialized.NameValueCollection MailedLink(string email)
+    {
+        return System.Web.HttpUtility.ParseQueryString(new Uri(Regex.Match(LastMail(email), @"http\S+").Value).Query);
+    }
+
     protected static readonly Device Phone = new Device { device_id = "phone-1", device_model = "X", browser = "app", ip_address = "127.0.0.1" };
 
     /// <summary>Регистрация и подтверждение e-mail через Auth, как делает пользователь</summary>
