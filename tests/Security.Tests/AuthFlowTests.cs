@@ -281,6 +281,10 @@ public class AuthFlowTests : TestBase
         var child = Access.LogUser[$"902_{id}"];
         Assert.Equal((id, (byte)10), (child.userid.id, child.status));
         Assert.Same(child, Access.IdUser[id]);
+
+        var link = MailedLink(Email);
+        Auth.ConfirmEmail(new ConfirmParameter { email = link["email"], code = link["code"], service = link["service"] });
+        Assert.Equal("2", Sql($"SELECT GROUP_CONCAT(id_b) FROM lib_905 WHERE lib_a = 902 AND id_a = {id}"));
     }
 
     [Fact]

@@ -383,7 +383,7 @@ namespace ValnoVo.Application.Api
 
             l.Add(new FieldsGARDELIA { action = "add", model = "names", lib = 902, master_id = id, text = email1 });//names
 
-            Mail.Templates.Registration t = new Mail.Templates.Registration(service, code, email1, password);//Отправка сообщения
+            Mail.Templates.Registration t = new Mail.Templates.Registration(childService, code, email1, password);//Отправка сообщения
             var response = t.Send(email);//Отправка сообщения
 
             rep = Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);//Создание пользователя
