@@ -272,4 +272,16 @@ public class ServiceTests : TestBase
 
         Assert.Contains(Consts.Version, About());
     }
+
+    [Fact]
+    public void UserTreeNode_BuildsAgainAfterNewChildren()
+    {
+        var root = new ValnoVo.AdmissionTools.Entities.UserTreeNode(true);
+        root.AddChildren([new GARDELIANeedStuff.Models.FieldsBel { id = 1, parent_id = "0" }, new GARDELIANeedStuff.Models.FieldsBel { id = 2, parent_id = "1" }]);
+        root.Build();
+        root.AddChildren([new GARDELIANeedStuff.Models.FieldsBel { id = 3, parent_id = "1" }]);
+        root.Build();
+
+        Assert.Equal([2, 3], root.GetAllChildrenKeys(1).Order());
+    }
 }

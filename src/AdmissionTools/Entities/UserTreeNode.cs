@@ -43,7 +43,7 @@ namespace ValnoVo.AdmissionTools.Entities
         {
             foreach (KeyValuePair<int, UserTreeNode> child in Children)
             {
-                if (child.Value.parentId != 0 && Children.TryGetValue(child.Value.parentId, out UserTreeNode parent))
+                if (child.Value.Parent == null && child.Value.parentId != 0 && Children.TryGetValue(child.Value.parentId, out UserTreeNode parent))
                 {
                     child.Value.Parent = parent;
                     parent.addChild(child.Value);

@@ -37,6 +37,15 @@ namespace ValnoVo.Infrastructure.Data
                             userId.ToString(),
                         },
                     },
+                    new FiltrUmkbRead()
+                    {
+                        Field = FiltrFields.LibB,
+                        Condition = FiltrCondition.EQUALS,
+                        Vals = new List<string>()
+                        {
+                            lib.ToString(),
+                        },
+                    },
             });
 
             List<Role> roles = new List<Role>();
