@@ -195,6 +195,7 @@ public class AuthChecksTests : TestBase
     public void GetUserInfoByEmail_NamesConfirmationServices_UnknownIs204()
     {
         uint uid = Registered("info@example.com");
+        Assert.Equal("Иванов", AuthChecksControllers.GetUserInfoByEmail(new RequestGetUserInfoByEmail { Email = "info@example.com" }).LastName);
         Assert.Equal("200", Auth.RegistrationSend(new RegistParameter { email = "wait@example.com", password = "secret12", lastName = "Петров", firstName = "Пётр" }).code);
         LoadControllers.Load(); // имена пользователя кэш берёт из базы
 

@@ -66,6 +66,7 @@ public class ServiceTests : TestBase
         Assert.Equal("1", Sql($"SELECT value_a FROM lib_902 WHERE id = {id}"));
         Assert.Equal("", DbServices(id));
         Assert.False(user.IsGuest);
+        Assert.Equal(("Сидоров", "Пётр"), (user.lastName, user.firstName));
         Assert.Empty(user.linksUserService);
         Assert.Same(user, Access.LogUser["guest@example.com"]);
 

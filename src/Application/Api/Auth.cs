@@ -588,6 +588,9 @@ namespace ValnoVo.Application.Api
                         code = code,
                         status = 10,
                         dateTime = dateTime,
+                        lastName = regpar.lastName,
+                        firstName = regpar.firstName,
+                        middleName = regpar.middleName,
                         linksUserService = new List<uint>(),
                         linksUserDevice = new List<uint>()
                     };

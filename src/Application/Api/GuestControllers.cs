@@ -376,6 +376,9 @@ namespace ValnoVo.Application.Api
 			userCore.code = verificationKey;
 			userCore.IsServicePending = true;
 			userCore.IsEmailConfirmed = false;
+			userCore.lastName = request.LastName;
+			userCore.firstName = request.FirstName;
+			userCore.middleName = request.MiddleName;
 			ValnoVo.AdmissionTools.Authorization.RemoveServicesFromUser(userCore);
 
 			CachedBilling.Data.Access.LogUser.Add(request.Email, userCore);
