@@ -57,7 +57,7 @@ namespace GARDELIANeedStuff
                     names.Add("@p" + cmd.Parameters.Count);
                     cmd.Parameters.AddWithValue(names[^1], v);
                 }
-                where.Add("`" + Columns[f.Field] + "`" + (f.Condition == FiltrCondition.IN ? " IN (" + string.Join(", ", names) + ")" : " = " + names[0]));
+                where.Add(names.Count == 0 ? "FALSE" : "`" + Columns[f.Field] + "`" + (f.Condition == FiltrCondition.IN ? " IN (" + string.Join(", ", names) + ")" : " = " + names[0]));
             }
             cmd.CommandText = "SELECT * FROM `" + table + "`" + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "")
                 + (limit >= 0 || offset >= 0 ? " LIMIT " + (limit >= 0 ? limit : int.MaxValue) : "") + (offset >= 0 ? " OFFSET " + offset : "");

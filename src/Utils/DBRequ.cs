@@ -73,6 +73,7 @@ namespace ValnoVo.Utils
                     catch (Exception e)
                     {
                         Console.WriteLine("Ошибка: " + e);
+                        throw;
                     }
                 }
             }

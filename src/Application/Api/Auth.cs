@@ -297,7 +297,7 @@ namespace ValnoVo.Application.Api
 
             var service = GARDELIAServiceMethods.GetServiceByIdOrDefault(authpar.service);
 
-            if (CachedBilling.Data.Access.LogUser.TryGetValue(authpar.email, out var user))
+            if (authpar.email != null && CachedBilling.Data.Access.LogUser.TryGetValue(authpar.email, out var user))
             {
                 if (user.pass == UtilsControllers.GetMD5(authpar.password))
                 {

@@ -139,7 +139,7 @@ namespace ValnoVo.Application.Api
 				};
 			}
 
-			if (request.Password.Contains(" "))
+			if (request.Password == null || request.Password.Contains(" "))
 			{
 				return new GARDELIANeedStuff.Responses.Billing.Guest.ResponseRegisterUserFromGuest()
 				{

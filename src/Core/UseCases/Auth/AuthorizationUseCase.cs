@@ -49,7 +49,7 @@ namespace ValnoVo.Core.UseCases.Auth
 
             var service = GARDELIAServiceMethods.GetServiceByIdOrDefault(request.Service);
             //быстрая авторизация
-            if (Access.LogUser.TryGetValue(request.Email, out UserCore user))
+            if (request.Email != null && Access.LogUser.TryGetValue(request.Email, out UserCore user))
             {
                 if (user.pass == ApiController.GetMD5(request.Password))
                 {

@@ -36,7 +36,7 @@ namespace ValnoVo.Core.UseCases.User
                 {
                     userCore = _userReadRepository.GetUserCoreByAuthkey(request.Authkey);
                 }
-                catch
+                catch (System.Collections.Generic.KeyNotFoundException)
                 {
                     return new ResponseAddServiceByAuthkey
                     {
