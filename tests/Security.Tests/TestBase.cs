@@ -63,7 +63,7 @@ public abstract class TestBase
     /// <summary>Код из ссылки последнего письма на адрес</summary>
     protected static string MailedCode(string email)
     {
-        return Regex.Match(LastMail(email), "code=([A-Za-z0-9]+)").Groups[1].Value;
+        return MailedLink(email)["code"];
     }
 
     /// <summary>Параметры ссылки последнего письма на адрес, как их прочтёт страница</summary>
