@@ -44,7 +44,7 @@ namespace ValnoVo.AdmissionTools
 
             bool log = true;
             int idUserService = Repair.ModelinglGARDELIA(field, log, 1000403).log[0].id;
-            uint setAdd = Convert.ToUInt32(CachedBilling.Data.Access.UserService.Count);
+            uint userServiceIndex = Convert.ToUInt32(CachedBilling.Data.Access.UserService.Count);
 
             Padlock new_UserService = new Padlock
             {
@@ -58,7 +58,7 @@ namespace ValnoVo.AdmissionTools
                 total_limit = defaultValues.total_limit.GetValueOrDefault()
             };
             CachedBilling.Data.Access.UserService.Add(new_UserService);
-            userCore.linksUserService.Add(setAdd);
+            userCore.linksUserService.Add(userServiceIndex);
         }
 
         /// <summary>
@@ -130,8 +130,8 @@ namespace ValnoVo.AdmissionTools
 
             for (int e = 0; e < userCore.linksUserDevice.Count; e++)
             {
-                uint idDevice = userCore.linksUserDevice[e];
-                AuthkeyDevice authkeyDevice = CachedBilling.Data.Access.UserDevice[idDevice];
+                uint deviceIndex = userCore.linksUserDevice[e];
+                AuthkeyDevice authkeyDevice = CachedBilling.Data.Access.UserDevice[deviceIndex];
 
                 if (authkeyDevice.device_id == device.device_id
                     && authkeyDevice.browser == device.browser
@@ -145,7 +145,7 @@ namespace ValnoVo.AdmissionTools
                     while (CachedBilling.Data.Access.AuthKey.TryGetValue(newauthkey, out uint _));
 
                     CachedBilling.Data.Access.AuthKey.Remove(authkeyDevice.authkey);
-                    CachedBilling.Data.Access.AuthKey.Add(newauthkey, idDevice);
+                    CachedBilling.Data.Access.AuthKey.Add(newauthkey, deviceIndex);
                     authkeyDevice.authkey = newauthkey;
                     authkeyDevice.last_request = dt;
 
@@ -153,7 +153,7 @@ namespace ValnoVo.AdmissionTools
                     field.Add(new FieldsGARDELIA { action = "updat", model = "date", lib = 146, where = "`master_id` = " + authkeyDevice.id + " AND `field` = \"last_request\"", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
                     Repair.ModelinglGARDELIA(field, isReal, 1000403);
 
-                    return CheckRegUser(newauthkey, userCore, idDevice, newService);
+                    return CheckRegUser(newauthkey, userCore, deviceIndex, newService);
                 }
             }
 
@@ -179,7 +179,7 @@ namespace ValnoVo.AdmissionTools
             field.Add(new FieldsGARDELIA { action = "add", model = "date", lib = 146, csv_master_id = "1", field = "last_request", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
 
             int idNewDevice = Repair.ModelinglGARDELIA(field, isReal, 1000403).log[0].id;
-            uint setAdd = Convert.ToUInt32(CachedBilling.Data.Access.UserDevice.Count);
+            uint newDeviceIndex = Convert.ToUInt32(CachedBilling.Data.Access.UserDevice.Count);
 
             AuthkeyDevice new_UserDevice = new AuthkeyDevice
             {
@@ -191,12 +191,12 @@ namespace ValnoVo.AdmissionTools
                 ip_address = device.ip_address,
                 userid = new LibId { lib = 902, id = userCore.userid.id }
             };
-            CachedBilling.Data.Access.UserDevice.Add(setAdd, new_UserDevice);
+            CachedBilling.Data.Access.UserDevice.Add(newDeviceIndex, new_UserDevice);
 
-            userCore.linksUserDevice.Add(setAdd);
-            CachedBilling.Data.Access.AuthKey.Add(authkey, setAdd);
+            userCore.linksUserDevice.Add(newDeviceIndex);
+            CachedBilling.Data.Access.AuthKey.Add(authkey, newDeviceIndex);
 
-            return CheckRegUser(authkey, userCore, setAdd, newService);
+            return CheckRegUser(authkey, userCore, newDeviceIndex, newService);
         }
 
         public static void RemoveServicesFromUser(UserCore userCore)

@@ -132,14 +132,14 @@ namespace ValnoVo.Application.Api
         /// <returns>Возвращает успешное выполнение операции или выдает ошибку</returns>
         public static GARDELIANeedStuff.Alert AuthExit(string authkey)
         {
-            if (CachedBilling.Data.Access.AuthKey.TryGetValue(authkey, out var useridint))
+            if (CachedBilling.Data.Access.AuthKey.TryGetValue(authkey, out var deviceIndex))
             {
                 CachedBilling.Data.Access.AuthKey.Remove(authkey);
-                CachedBilling.Data.Access.UserDevice[useridint].authkey = "";
+                CachedBilling.Data.Access.UserDevice[deviceIndex].authkey = "";
 
                 var l = new List<FieldsGARDELIA>();
                 bool stop = true;
-                int id = CachedBilling.Data.Access.UserDevice[useridint].id;
+                int id = CachedBilling.Data.Access.UserDevice[deviceIndex].id;
                 l.Add(new FieldsGARDELIA { action = "updat", model = "bel", lib = 146, id = id, code = "777" });
 
                 Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
@@ -329,10 +329,10 @@ namespace ValnoVo.Application.Api
         /// </summary>
         public static GARDELIANeedStuff.Responses.ResponseAlertData<GARDELIANeedStuff.Responses.Billing.ResponseData.RDGenerateUserByAuthkey> GenerateUserByAuthkey(GenerateUserByAuthkeyParameter regpar)
         {
-            if (string.IsNullOrWhiteSpace(regpar.authkey) || !CachedBilling.Data.Access.AuthKey.TryGetValue(regpar.authkey, out var useridint))
+            if (string.IsNullOrWhiteSpace(regpar.authkey) || !CachedBilling.Data.Access.AuthKey.TryGetValue(regpar.authkey, out var deviceIndex))
                 return new GARDELIANeedStuff.Responses.ResponseAlertData<GARDELIANeedStuff.Responses.Billing.ResponseData.RDGenerateUserByAuthkey> { alert = Templates.AlertTemplates.BadAuthKey };
 
-            if (!CachedBilling.Data.Access.IdUser.TryGetValue(CachedBilling.Data.Access.UserDevice[useridint].userid.id, out var user))
+            if (!CachedBilling.Data.Access.IdUser.TryGetValue(CachedBilling.Data.Access.UserDevice[deviceIndex].userid.id, out var user))
                 return new GARDELIANeedStuff.Responses.ResponseAlertData<GARDELIANeedStuff.Responses.Billing.ResponseData.RDGenerateUserByAuthkey> { alert = Templates.AlertTemplates.CustomNoContent("Пользователь не найден") };
 
             string email = null;

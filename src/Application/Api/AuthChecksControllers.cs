@@ -69,10 +69,10 @@ namespace ValnoVo.Application.Api
         public static ResponseUserServices GetUserServicesByAuthKey(RequestUserServicesByAuthKey request)
         {
             ResponseUserServices response = new ResponseUserServices();
-            if (Data.Access.AuthKey.TryGetValue(request.authkey, out uint uidevice))
+            if (Data.Access.AuthKey.TryGetValue(request.authkey, out uint deviceIndex))
             {
-                GARDELIANeedStuff.AuthkeyDevice adefl = Data.Access.UserDevice[uidevice];
-                UserCore user = Data.Access.IdUser[adefl.userid.id];
+                GARDELIANeedStuff.AuthkeyDevice device = Data.Access.UserDevice[deviceIndex];
+                UserCore user = Data.Access.IdUser[device.userid.id];
 
                 response.result = new List<UserService>();
                 foreach (uint item in user.linksUserService)

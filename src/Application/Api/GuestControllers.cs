@@ -179,7 +179,7 @@ namespace ValnoVo.Application.Api
 				};
 			}
 
-			if (!CachedBilling.Data.Access.AuthKey.TryGetValue(request.Authkey, out var userId))
+			if (!CachedBilling.Data.Access.AuthKey.TryGetValue(request.Authkey, out var deviceIndex))
 			{
 				return new GARDELIANeedStuff.Responses.Billing.Guest.ResponseRegisterUserFromGuest()
 				{
@@ -187,7 +187,7 @@ namespace ValnoVo.Application.Api
 				};
 			}
 
-			var authkeyDevice = CachedBilling.Data.Access.UserDevice[userId];
+			var authkeyDevice = CachedBilling.Data.Access.UserDevice[deviceIndex];
 			userCore = CachedBilling.Data.Access.IdUser[authkeyDevice.userid.id];
 			if (!userCore.IsGuest)
 			{

@@ -12,8 +12,8 @@ namespace ValnoVo.Infrastructure.Data
         /// </summary>
         public UserCore GetUserCoreByAuthkey(string authkey)
         {
-            uint deviceId = Access.AuthKey[authkey];
-            uint userId = Access.UserDevice[deviceId].userid.id;
+            uint deviceIndex = Access.AuthKey[authkey];
+            uint userId = Access.UserDevice[deviceIndex].userid.id;
             return Access.IdUser[userId];
         }
 

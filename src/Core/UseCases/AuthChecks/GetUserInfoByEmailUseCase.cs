@@ -27,9 +27,9 @@ public class GetUserInfoByEmailUseCase
                     Services = new()
                 };
 
-                foreach (uint serviceId in user.linksUserService)
+                foreach (uint userServiceIndex in user.linksUserService)
                 {
-                    if (int.TryParse(CachedBilling.Data.Access.UserService[(int)serviceId].application, out var serviceIdToAdd))
+                    if (int.TryParse(CachedBilling.Data.Access.UserService[(int)userServiceIndex].application, out var serviceIdToAdd))
                         response.Services.Add(serviceIdToAdd);
                 }
 
