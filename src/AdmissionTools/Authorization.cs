@@ -42,8 +42,7 @@ namespace ValnoVo.AdmissionTools
                     lib_a = "902", id_a = dirIdUserService, lib_b = userCore.userid.lib.ToString(), 
                     id_b = userCore.userid.id.ToString(), user = 1000403 });
 
-            bool log = true;
-            int idUserService = Repair.ModelinglGARDELIA(field, log, 1000403).log[0].id;
+            int idUserService = Repair.ModelinglGARDELIA(field, true, 1000403).log[0].id;
             uint userServiceIndex = Convert.ToUInt32(CachedBilling.Data.Access.UserService.Count);
 
             Padlock new_UserService = new Padlock
@@ -124,7 +123,6 @@ namespace ValnoVo.AdmissionTools
      
         public static AuthKey DeviceCheck(UserCore userCore, Device device, bool newService = false)
         {
-            bool isReal = true;
             List<FieldsGARDELIA> field = new List<FieldsGARDELIA>();
             DateTime dt = DateTime.Now;
 
@@ -151,7 +149,7 @@ namespace ValnoVo.AdmissionTools
 
                     field.Add(new FieldsGARDELIA { action = "updat", model = "bel", lib = 146, id = authkeyDevice.id, code = newauthkey });
                     field.Add(new FieldsGARDELIA { action = "updat", model = "date", lib = 146, where = "`master_id` = " + authkeyDevice.id + " AND `field` = \"last_request\"", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
-                    Repair.ModelinglGARDELIA(field, isReal, 1000403);
+                    Repair.ModelinglGARDELIA(field, true, 1000403);
 
                     return CheckRegUser(newauthkey, userCore, deviceIndex, newService);
                 }
@@ -178,7 +176,7 @@ namespace ValnoVo.AdmissionTools
                 field.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "ip_address", value = device.ip_address });
             field.Add(new FieldsGARDELIA { action = "add", model = "date", lib = 146, csv_master_id = "1", field = "last_request", value = dt.ToString("yyyy-MM-dd HH:mm:ss") });
 
-            int idNewDevice = Repair.ModelinglGARDELIA(field, isReal, 1000403).log[0].id;
+            int idNewDevice = Repair.ModelinglGARDELIA(field, true, 1000403).log[0].id;
             uint newDeviceIndex = Convert.ToUInt32(CachedBilling.Data.Access.UserDevice.Count);
 
             AuthkeyDevice new_UserDevice = new AuthkeyDevice
@@ -202,7 +200,6 @@ namespace ValnoVo.AdmissionTools
         public static void RemoveServicesFromUser(UserCore userCore)
         {
             List<FieldsGARDELIA> field = new List<FieldsGARDELIA>();
-            bool log = true;
             field.Add(new FieldsGARDELIA
             {
                 action = "delet",
@@ -212,7 +209,7 @@ namespace ValnoVo.AdmissionTools
                 user = 1000403
             });
 
-            ResponseModeling responseModeling = Repair.ModelinglGARDELIA(field, log, 1000403);
+            ResponseModeling responseModeling = Repair.ModelinglGARDELIA(field, true, 1000403);
 
             if (responseModeling.totalerror != 0)
                 throw new Exception("Ошибка в моделировании знаний: " + responseModeling.coment);

@@ -32,8 +32,7 @@ namespace ValnoVo.Application.Api
                         l.Add(new FieldsGARDELIA { action = "delet", model = "varchar", lib = 902, where = where });
                         l.Add(new FieldsGARDELIA { action = "updat", model = "bel", id = (int)item.userid.id, flag = "0", lib = 902 });
 
-                        bool stop = true;
-                        var rep = Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
+                        var rep = Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);
                         if (!service.ByPassUserCheck)
                         {
                             int si = ValnoVo.AdmissionTools.Authorization.AddServiceWithConnectedServicesToUserSafe(item, service, regpar.parent_id);
@@ -53,8 +52,7 @@ namespace ValnoVo.Application.Api
                         string where = "`master_id` = " + item.userid.id + " AND `field` = 'verificationKey'";
                         l.Add(new FieldsGARDELIA { action = "delet", model = "varchar", lib = 902, where = where });
 
-                        bool stop = true;
-                        var rep = Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
+                        var rep = Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);
 
                     }
                 }
@@ -95,8 +93,7 @@ namespace ValnoVo.Application.Api
 
                     if (response.code == "200")
                     {
-                        bool stop = true;
-                        var rep = Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
+                        var rep = Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);
                         Console.WriteLine(rep.coment);
                         item.dateTime = date;
                         item.code = code;
@@ -138,11 +135,10 @@ namespace ValnoVo.Application.Api
                 CachedBilling.Data.Access.UserDevice[deviceIndex].authkey = "";
 
                 var l = new List<FieldsGARDELIA>();
-                bool stop = true;
                 int id = CachedBilling.Data.Access.UserDevice[deviceIndex].id;
                 l.Add(new FieldsGARDELIA { action = "updat", model = "bel", lib = 146, id = id, code = "777" });
 
-                Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
+                Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);
 
                 return Templates.AlertTemplates.AuthKeyDeleted;
             }
@@ -182,8 +178,7 @@ namespace ValnoVo.Application.Api
 
                     if (response.code == "200")
                     {
-                        bool stop = true;
-                        var rep = Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
+                        var rep = Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);
                         Console.WriteLine(rep.coment);
                         item.recoveryDate = date;
                         item.recoveryCode = code;
@@ -252,8 +247,7 @@ namespace ValnoVo.Application.Api
                         if (response.code == "200")
                         {
                             //В этом случае пароль и проверочный код будут перезаписаны с перезаписью, проверки быть не должно.
-                            bool stop = true;
-                            var rep = Configuration.Repair.ModelinglGARDELIA(lForm, stop, 1000403);
+                            var rep = Configuration.Repair.ModelinglGARDELIA(lForm, true, 1000403);
 
                             item.recoveryCode = "";
 
@@ -577,8 +571,7 @@ namespace ValnoVo.Application.Api
                 response = t.Send(regpar.email);
                 if (response.code == "200")
                 {
-                    bool stop = true;
-                    var rep = Configuration.Repair.ModelinglGARDELIA(l, stop, 1000403);
+                    var rep = Configuration.Repair.ModelinglGARDELIA(l, true, 1000403);
                     uint idresponse = Convert.ToUInt32(rep.log[0].id);
 
                     var user = new UserCore
