@@ -104,8 +104,8 @@ namespace ValnoVo.AdmissionTools
                 {
                     authkey = authkey,
                     alert = AlertTemplates.CustomOKInfo(
-                    $"Авторизация выполнена, но адрес ожидает подтверждения. На указанный вами адрес, ранее была отправлена ссылка для подтверждения регистрации." +
-                    $"Сейчас Вам временно предоставлен доступ к сервису. Для повторного получения инструкции пройдите по ссылке...", false)
+                    "Авторизация выполнена, но адрес ожидает подтверждения. На указанный вами адрес, ранее была отправлена ссылка для подтверждения регистрации." +
+                    "Сейчас Вам временно предоставлен доступ к сервису. Для повторного получения инструкции пройдите по ссылке...", false)
                 };
             }
             else
@@ -115,7 +115,7 @@ namespace ValnoVo.AdmissionTools
                     authkey = authkey,
                     alert = AlertTemplates.CustomOK(
                     newService ?
-                    $"Авторизация выполнена успешно. Подключен новый сервис" : $"Авторизация выполнена успешно", false)
+                    "Авторизация выполнена успешно. Подключен новый сервис" : "Авторизация выполнена успешно", false)
                 };
             }
         }
@@ -217,7 +217,7 @@ namespace ValnoVo.AdmissionTools
             for (int k = 0; k < userCore.linksUserService.Count; k++)
             {
                 int userServiceId = Convert.ToInt32(userCore.linksUserService[k]);
-                CachedBilling.Data.Access.UserService[Convert.ToInt32(userServiceId)] = new Padlock();
+                CachedBilling.Data.Access.UserService[userServiceId] = new Padlock();
             }
 
             userCore.linksUserService.Clear();
@@ -259,7 +259,7 @@ namespace ValnoVo.AdmissionTools
             for (int k = 0; k < userCore.linksUserService.Count; k++)
             {
                 int userServiceId = Convert.ToInt32(userCore.linksUserService[k]);
-                Padlock localPadlock = CachedBilling.Data.Access.UserService[Convert.ToInt32(userServiceId)];
+                Padlock localPadlock = CachedBilling.Data.Access.UserService[userServiceId];
                 if (localPadlock.application == service.Id)
                     return true;
             }

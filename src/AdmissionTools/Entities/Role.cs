@@ -39,7 +39,7 @@ namespace ValnoVo.AdmissionTools.Entities
                     }
                 };
 
-            List<FieldsBel> bels = Requ.BelWhere((ushort)service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
+            List<FieldsBel> bels = Requ.BelWhere(service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
                 {
                     new FiltrGardeliaRead()
                     {
@@ -108,7 +108,7 @@ namespace ValnoVo.AdmissionTools.Entities
                     };
             }
 
-            List<FieldsBel> bels = Requ.BelWhere((ushort)service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
+            List<FieldsBel> bels = Requ.BelWhere(service.CodeData.Item1, Configuration.GARDELIA_MYSQL_CONNECTION_STRING, new List<FiltrGardeliaRead>()
                 {
                     new FiltrGardeliaRead()
                     {

@@ -81,7 +81,7 @@ namespace ValnoVo.Application.Api
                     l.Add(new FieldsGARDELIA { action = "add", model = "varchar", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "verificationKey", value = code });
 
                     DateTime date = DateTime.Now;
-                    string date_registration = Convert.ToDateTime(date).ToString("yyyy-MM-dd HH:mm:ss");
+                    string date_registration = date.ToString("yyyy-MM-dd HH:mm:ss");
                     l.Add(new FieldsGARDELIA { action = "add", model = "date", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "date_registration", value = date_registration });
 
                     if (service.Name == "check-monitor") service = new GARDELIAServiceModel(service.Id, service.Name, GARDELIAServiceMethods.GARDELIA_URL, GARDELIAServiceModel.REQUEST_TYPE.ALIAS);//Если почта check-monitor, то домен GARDELIA
@@ -166,7 +166,7 @@ namespace ValnoVo.Application.Api
                     l.Add(new FieldsGARDELIA { action = "add", model = "varchar", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "recoveryCode", value = code });
 
                     DateTime date = DateTime.Now;
-                    string date_registration = Convert.ToDateTime(date).ToString("yyyy-MM-dd HH:mm:ss");
+                    string date_registration = date.ToString("yyyy-MM-dd HH:mm:ss");
                     l.Add(new FieldsGARDELIA { action = "add", model = "date", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "recoveryDate", value = date_registration });
 
                     string emailTo = email1;
@@ -372,7 +372,7 @@ namespace ValnoVo.Application.Api
             l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, master_id = id, field = "verificationKey", value = code });//Добавление кода подтверждения
 
             DateTime dateTime = DateTime.Now;
-            string date_registration = Convert.ToDateTime(dateTime).ToString("yyyy-MM-dd HH:mm:ss");
+            string date_registration = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
             l.Add(new FieldsGARDELIA { action = "add", model = "date", lib = 902, master_id = id, field = "date_registration", value = date_registration });//Добавление даты регистрации
 
             l.Add(new FieldsGARDELIA { action = "add", model = "names", lib = 902, master_id = id, text = email1 });//names
@@ -507,7 +507,7 @@ namespace ValnoVo.Application.Api
                 l.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 902, csv_master_id = "1", field = "verificationKey", value = code });//Добавление кода подтверждения
 
                 DateTime dateTime = DateTime.Now;
-                string date_registration = Convert.ToDateTime(dateTime).ToString("yyyy-MM-dd HH:mm:ss");
+                string date_registration = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
                 l.Add(new FieldsGARDELIA { action = "add", model = "date", lib = 902, csv_master_id = "1", field = "date_registration", value = date_registration });//Добавление даты регистрации
 
                 if (string.IsNullOrWhiteSpace(regpar.lastName)) // поле фамилии пустое

@@ -44,7 +44,7 @@ namespace ValnoVo.Application.Api
 			});
 
 			var dateTime = System.DateTime.Now;
-			var dateTimeString = System.Convert.ToDateTime(dateTime).ToString("yyyy-MM-dd HH:mm:ss");
+			var dateTimeString = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
 
 			modeling.Add(new GARDELIANeedStuff.FieldsGARDELIA()
 			{

@@ -75,7 +75,7 @@ public class Role
 
         return new()
         {
-            Id = (int)belFields[0].id,
+            Id = belFields[0].id,
             Code = belFields[0].code,
             Lib = service.CodeData.lib
         };
@@ -145,7 +145,7 @@ public class Role
             roleCodesToCheck.Remove(belFiel.code);
             roles.Add(new()
             {
-                Id = (int)belFiel.id,
+                Id = belFiel.id,
                 Code = belFiel.code,
                 Lib = service.CodeData.lib
             });

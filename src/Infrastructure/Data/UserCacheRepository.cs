@@ -23,7 +23,7 @@ namespace ValnoVo.Infrastructure.Data
             // Нет такого id. Создаем.
             var userNeedStuff = new NeedStuff.UserCore
             {
-                userid = new NeedStuff.LibId        { lib = 902, id = (uint)id },
+                userid = new NeedStuff.LibId        { lib = 902, id = id },
                 pass = user.Password,
                 code = user.VerificationKey,
                 IsEmailConfirmed = false,

@@ -23,7 +23,7 @@ namespace ValnoVo.Infrastructure.Data
             for(int i = 0;  i < userCore.linksUserService.Count; i++)
             {
                 int userServiceId = Convert.ToInt32(userCore.linksUserService[i]);
-                var padlock = Access.UserService[Convert.ToInt32(userServiceId)];
+                var padlock = Access.UserService[userServiceId];
                if(padlock.application == serviceIdStr)
                 {
                     return true;

@@ -111,7 +111,7 @@ namespace ValnoVo.Core.UseCases.Auth
                 value = key
             });
             var date = DateTime.Now;
-            var DT = Convert.ToDateTime(date).ToString("yyyy-MM-dd HH:mm:ss");
+            var DT = date.ToString("yyyy-MM-dd HH:mm:ss");
 
             commands_gardelia_billing.Add(new FieldsGARDELIA
             {
