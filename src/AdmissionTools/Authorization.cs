@@ -163,9 +163,8 @@ namespace ValnoVo.AdmissionTools
             while (CachedBilling.Data.Access.AuthKey.TryGetValue(authkey, out uint _));
 
             uint user_id = userCore.userid.id;
-            uint lib_a_is = 1;
 
-            field.Add(new FieldsGARDELIA { action = "add", model = "bel", lib = 146, level = "9114", csv_id = "1", code = authkey, lib_a = "902", id_a = Convert.ToString(user_id), lib_b = "145", id_b = Convert.ToString(lib_a_is) });
+            field.Add(new FieldsGARDELIA { action = "add", model = "bel", lib = 146, level = "9114", csv_id = "1", code = authkey, lib_a = "902", id_a = Convert.ToString(user_id), lib_b = "145", id_b = "1" });
             if (device.device_id != "")
                 field.Add(new FieldsGARDELIA { action = "add", model = "varchar", lib = 146, csv_master_id = "1", field = "device_id", value = device.device_id });
             if (device.device_model != "")

@@ -169,12 +169,11 @@ namespace ValnoVo.Application.Api
                     string date_registration = date.ToString("yyyy-MM-dd HH:mm:ss");
                     l.Add(new FieldsGARDELIA { action = "add", model = "date", mode = 3, lib = 902, master_id = Convert.ToString(id), field = "recoveryDate", value = date_registration });
 
-                    string emailTo = email1;
                     string response_title = "Отправлено письмо для востановления пароля";
                     string response_message = "На ваш адрес отправлена ссылка для восстановления пароля";
 
 
-                    response = new Mail.Templates.Recovery(service, code, email1).Send(emailTo);
+                    response = new Mail.Templates.Recovery(service, code, email1).Send(email1);
 
                     if (response.code == "200")
                     {
@@ -420,8 +419,7 @@ namespace ValnoVo.Application.Api
                 {
                     if (ValnoVo.AdmissionTools.Authorization.UserHasService(item, service))
                     {
-                        byte itemStatus = item.status;
-                        switch (itemStatus)
+                        switch (item.status)
                         {
 
                             #region 10
@@ -468,7 +466,7 @@ namespace ValnoVo.Application.Api
                                 return response;
                                 #endregion
                                 #endregion
-                        }//Switch itemStatus
+                        }//Switch item.status
                     }
                     else // PrepareUserForNewService
                     {
@@ -559,9 +557,8 @@ namespace ValnoVo.Application.Api
                     {
                         int lineForRole = l.Count + 1;
                         Role.ModelingCreateRole(ref l, service.CodeData.Item1, service.CodeData.Item2, nameForUser);
-                        (ushort, int) codeData = service.CodeData;
 
-                        Role.ModelingConnectUserToRole(ref l, codeData.Item1.ToString(), null, lineForRole.ToString(), null, "1");
+                        Role.ModelingConnectUserToRole(ref l, service.CodeData.Item1.ToString(), null, lineForRole.ToString(), null, "1");
                     }
                 }
 

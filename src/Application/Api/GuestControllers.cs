@@ -14,7 +14,6 @@ namespace ValnoVo.Application.Api
 			}
 
 			var modeling = new System.Collections.Generic.List<GARDELIANeedStuff.FieldsGARDELIA>();
-			var inn = service.GuestDir;
 			var sort = "14";
 			var login = UtilsControllers.CreatePassword(16);
 
@@ -25,14 +24,14 @@ namespace ValnoVo.Application.Api
 				lib = 902,
 				level = "951",
 				csv_id = "1",
-				parent_id = inn,
+				parent_id = service.GuestDir,
 				sort = sort,
 				user = 1000403,
 				flag = "1",
 				value_a = "-1"
 			});
 
-			var text_member = "Гость " + service.Id + "-" + login;
+			var guestName = "Гость " + service.Id + "-" + login;
 
 			modeling.Add(new GARDELIANeedStuff.FieldsGARDELIA()
 			{
@@ -40,7 +39,7 @@ namespace ValnoVo.Application.Api
 				model = "names",
 				lib = 902,
 				csv_master_id = "1",
-				text = text_member
+				text = guestName
 			});
 
 			var dateTime = System.DateTime.Now;
@@ -59,14 +58,13 @@ namespace ValnoVo.Application.Api
 
 			if (ValnoVo.Core.Entities.Role.IsRoleRequired(service))
 			{
-				var count = modeling.Count + 1;
-				ValnoVo.Core.Entities.Role.PrepareModelingCreateRole(ref modeling, service.CodeData.Item1, service.CodeData.Item2, text_member);
-				var roleListProject = service.CodeData;
+				var lineForRole = modeling.Count + 1;
+				ValnoVo.Core.Entities.Role.PrepareModelingCreateRole(ref modeling, service.CodeData.Item1, service.CodeData.Item2, guestName);
 				ValnoVo.Core.Entities.Role.PrepareModelingConnectUserToRole
 				(
 					ref modeling,
-					roleListProject.Item1.ToString(), null,
-					count.ToString(), null,
+					service.CodeData.Item1.ToString(), null,
+					lineForRole.ToString(), null,
 					// права только на чтение
 					"1"
 				);

@@ -47,7 +47,7 @@ public class Invitation
             return null;
         }
 
-        Invitation invitaion = new() { Id = belFields[0].id };
+        Invitation invitation = new() { Id = belFields[0].id };
 
         foreach (FieldsVarchar varchar in Requ.VarcharWhere(
             service.CodeData.lib,
@@ -64,12 +64,12 @@ public class Invitation
             -1))
         {
             if (varchar.field == "invitedEmail")
-                invitaion.InvitedEmail = varchar.value;
+                invitation.InvitedEmail = varchar.value;
             else if (varchar.field == "roleId")
-                invitaion.RoleIds.Add(varchar.value);
+                invitation.RoleIds.Add(varchar.value);
         }
 
         alert = AlertTemplates.CustomOK("Приглашение найдено", false);
-        return invitaion;
+        return invitation;
     }
 }

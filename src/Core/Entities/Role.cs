@@ -140,13 +140,13 @@ public class Role
         List<Role> roles = [];
         List<string> roleCodesToCheck = new(roleCodes);
 
-        foreach (var belFiel in belFields)
+        foreach (var belField in belFields)
         {
-            roleCodesToCheck.Remove(belFiel.code);
+            roleCodesToCheck.Remove(belField.code);
             roles.Add(new()
             {
-                Id = belFiel.id,
-                Code = belFiel.code,
+                Id = belField.id,
+                Code = belField.code,
                 Lib = service.CodeData.lib
             });
         }

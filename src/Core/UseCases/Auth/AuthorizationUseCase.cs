@@ -111,7 +111,7 @@ namespace ValnoVo.Core.UseCases.Auth
                 value = key
             });
             var date = DateTime.Now;
-            var DT = date.ToString("yyyy-MM-dd HH:mm:ss");
+            var dateRegistration = date.ToString("yyyy-MM-dd HH:mm:ss");
 
             commands_gardelia_billing.Add(new FieldsGARDELIA
             {
@@ -121,7 +121,7 @@ namespace ValnoVo.Core.UseCases.Auth
                 lib = 902,
                 master_id = master_id,
                 field = "date_registration",
-                value = DT
+                value = dateRegistration
             });
 
             if (Role.IsRoleRequired(service) && 
@@ -151,13 +151,13 @@ namespace ValnoVo.Core.UseCases.Auth
                     GARDELIAServiceModel.REQUEST_TYPE.ALIAS
                 );
 
-            var nss =
+            var sent =
                 notifyPasswordDidntChange
                     ? new MailTemplate.RegistrationServiceNotifyPasswordDidntChange(service, key, email)
                         .Send(email)
                     : new MailTemplate.RegistrationService(service, key, email).Send(email);
 
-            if (nss.code != "200")
+            if (sent.code != "200")
                 return new Alert
                 {
                     code = "400",
